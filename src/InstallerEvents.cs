@@ -61,9 +61,9 @@ namespace InstallerHelper.InstallHelper
         protected override void OnBeforeUninstall(IDictionary savedState)
         {
             System.Diagnostics.Process[] processToKill = System.Diagnostics.Process.GetProcessesByName("TimeSheet");
-            if (processToKill.Length > 0)
+            foreach (System.Diagnostics.Process process in processToKill)
             {
-                processToKill[0].Kill();
+                process.Kill();
             }
             base.OnBeforeUninstall (savedState);
         }
@@ -116,6 +116,8 @@ namespace InstallerHelper.InstallHelper
             cacls.StartInfo.CreateNoWindow = true;
             cacls.Start();
             string cmdOutput = cacls.StandardOutput.ReadToEnd();
+            cacls.WaitForExit();
+            cacls.Dispose();
             if (cmdOutput == null || cmdOutput == "")
             {
                 throw new Exception("Unable to set permissions on " + path + " for " + userName);
