@@ -28,7 +28,7 @@ namespace InstallerHelper.InstallHelper
 
                 execPath = context.Parameters["assemblypath"].Replace("InstallerHelper.dll", "TimeSheet.exe");
             }
-            catch (Exception odd)
+            catch (Exception exception)
             {}
 
             try
@@ -39,7 +39,7 @@ namespace InstallerHelper.InstallHelper
                     oKey.SetValue("TimeSheet", execPath);
                 }
             }
-            catch (Exception abc)
+            catch (Exception exception)
             {
                 MessageBox.Show("TimeSheet was installed OK, but you have not enough rights on this computer to set the registry key to run the application on machine startup");
             }
@@ -47,7 +47,7 @@ namespace InstallerHelper.InstallHelper
             {
                 Process.Start("http://www.CaldeTra.example/TimeSheet/Help/?ref=setup");
             }
-            catch (Exception exceptie)
+            catch (Exception exception)
             {
             }
             try
