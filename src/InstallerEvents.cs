@@ -24,9 +24,7 @@ namespace InstallerHelper.InstallHelper
             string execPath = string.Empty;
             try
             {
-                InstallContext context = this.Context;
-
-                execPath = context.Parameters["assemblypath"].Replace("InstallerHelper.dll", "TimeSheet.exe");
+                execPath = this.Context.Parameters["assemblypath"].Replace("InstallerHelper.dll", "TimeSheet.exe");
             }
             catch (Exception exception)
             {}
