@@ -82,10 +82,8 @@ namespace InstallerHelper.InstallHelper
             {
                 return false;
             }
-            InheritanceFlags inheritanceFlags = InheritanceFlags.ObjectInherit;
-            inheritanceFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
+            InheritanceFlags inheritanceFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
             accessRule = new FileSystemAccessRule(userName, FileSystemRights.FullControl, inheritanceFlags, PropagationFlags.InheritOnly, AccessControlType.Allow);
-            result = false;
             acl.ModifyAccessRule(AccessControlModification.Add, accessRule, out result);
             if (!result)
             {
